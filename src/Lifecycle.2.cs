@@ -1,7 +1,5 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 using static VanillaPilePlus.PileData;

@@ -1,8 +1,6 @@
 using System;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 using static VanillaPilePlus.PileData;

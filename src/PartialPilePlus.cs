@@ -5,7 +5,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Jotunn.Managers;
 
 namespace VanillaPilePlus
 {
@@ -155,6 +154,39 @@ namespace VanillaPilePlus
                 catch (Exception rollback) { Failure = new AggregateException(exception, rollback); }
                 return false;
             }
+        }
+    }
+
+    /// <summary>
+    /// Once armed by a committed placement, swallows the attack input until the button that placed
+    /// the pile has been released, so the same press never also swings the tool.
+    /// </summary>
+    internal sealed class PlacementAttackGuard
+    {
+        internal bool WaitingForRelease { get; private set; }
+
+        internal void Arm(bool committed)
+        {
+            if (committed) WaitingForRelease = true;
+        }
+
+        internal void Reset()
+        {
+            WaitingForRelease = false;
+        }
+
+        /// <summary>
+        /// Clears every attack flag and queued attack while waiting; the first frame without the
+        /// button held ends the wait. Returns whether the input was suppressed.
+        /// </summary>
+        internal bool Filter(bool held, ref bool attack, ref bool attackHold, ref bool secondaryAttack,
+            ref bool secondaryAttackHold, ref float queuedAttack, ref float queuedSecondaryAttack)
+        {
+            if (!WaitingForRelease) return false;
+            attack = attackHold = secondaryAttack = secondaryAttackHold = false;
+            queuedAttack = queuedSecondaryAttack = 0f;
+            if (!held) WaitingForRelease = false;
+            return true;
         }
     }
 }
