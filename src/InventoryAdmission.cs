@@ -160,12 +160,27 @@ internal static class PartialPileInventoryShortcutPatch
     [HarmonyPrefix][HarmonyPriority(Priority.First)]
     static bool Prefix(InventoryGui __instance,InventoryGrid __0,ItemDrop.ItemData __1,InventoryGrid.Modifier __3,ItemDrop.ItemData ___m_dragItem)
     {
-        // Only Alt plus left click on an item in the local player's own inventory, with nothing
-        // being dragged, arms partial placement. Every other case runs the usual handler.
-        if(__3!=InventoryGrid.Modifier.Select||___m_dragItem!=null||!PartialPilePlacement.IsSupported(__1)||!ZInput.GetMouseButton(0)||(!ZInput.GetKey(KeyCode.LeftAlt)&&!ZInput.GetKey(KeyCode.RightAlt)||Player.m_localPlayer==null||__0.GetInventory()!=Player.m_localPlayer.GetInventory()))return true;
+        // Only the placement shortcut with the left mouse button as its main key, on an item in
+        // the local player's own inventory with nothing being dragged, arms partial placement.
+        // Every other case runs the usual handler.
+        if(__3!=InventoryGrid.Modifier.Select||___m_dragItem!=null||!PartialPilePlacement.IsSupported(__1)||Plugin.PlacementShortcut.Value.MainKey!=KeyCode.Mouse0||!PileInteraction.ShortcutHeld()||Player.m_localPlayer==null||__0.GetInventory()!=Player.m_localPlayer.GetInventory())return true;
         PartialPilePlacement.Arm(__instance,__0,__1);
         return false;
     }
+}
+[HarmonyPatch(typeof(InventoryGrid),"CreateItemTooltip",new[]{typeof(ItemDrop.ItemData),typeof(UITooltip)})]
+internal static class PartialPileInventoryHintPatch
+{
+    [HarmonyPostfix]static void Postfix(InventoryGrid __instance,ItemDrop.ItemData __0,UITooltip __1)=>PileInteraction.AddInventoryHint(__instance,__0,__1);
+}
+/// <summary>
+/// The player's controls are read every frame; after a placement the attack input is cleared until
+/// the button is released.
+/// </summary>
+[HarmonyPatch(typeof(Player),nameof(Player.SetControls))]
+internal static class PartialPileAttackInputPatch
+{
+    [HarmonyPostfix]static void Postfix(Player __instance)=>PartialPilePlacement.SuppressAttackInput(__instance);
 }
 [HarmonyPatch(typeof(Player),nameof(Player.HaveRequirements),new[]{typeof(Piece),typeof(Player.RequirementMode)})]
 internal static class PartialPileRequirementsPatch
