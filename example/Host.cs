@@ -93,7 +93,8 @@ namespace Example
             action();
         }
 
-        private ItemDrop.ItemData Find(string item) => Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == item);
+        /// <summary>The item's last stack in the inventory.</summary>
+        private ItemDrop.ItemData Find(string item) => Player.GetInventory().GetAllItems().LastOrDefault(i => i.m_dropPrefab.name == item);
 
         private void Give(string item, int amount)
         {

@@ -42,6 +42,7 @@ namespace VanillaPilePlus.Tests
             Plugin.ExcludePilesFromPileBuilding.Value = Plugin.BlockPileAccessWhenBuildingPiles.Value = true;
             Plugin.PlacementShortcut.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Mouse0, KeyCode.LeftAlt);
             Errors.Clear();
+            MessageHud.instance.m_messages.Clear();
             s_host.SetUp();
             return s_host;
         }
