@@ -88,7 +88,7 @@ namespace Example
                 "piles" => ShowPiles,
                 _ => null
             };
-            if (action == null) { Terminal.instance.TryRunCommand(line); return; }
+            if (action == null) { Terminal.instance.TryRunCommand(line); Step(3); return; }
             Console.WriteLine("> " + line);
             action();
         }
