@@ -125,21 +125,15 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        {
-            Description = description; AcceptableValues = acceptableValues; Tags = tags;
-        }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) => Description = description;
     }
 
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public ConfigDescription Description { get; }
 
-        internal ConfigEntry(T value, ConfigDescription description) { Value = value; Description = description; }
+        internal ConfigEntry(T value) => Value = value;
     }
 
     /// <summary>Reads the [Section] / Key = Value lines of a plug-in's .cfg file, when it exists.</summary>
@@ -169,7 +163,7 @@ namespace BepInEx.Configuration
         {
             if (_entries.TryGetValue((section, key), out object existing)) return (ConfigEntry<T>)existing;
             T value = _values.TryGetValue((section, key), out string text) ? Convert(text, defaultValue) : defaultValue;
-            ConfigEntry<T> entry = new ConfigEntry<T>(value, configDescription);
+            ConfigEntry<T> entry = new ConfigEntry<T>(value);
             _entries[(section, key)] = entry;
             return entry;
         }
@@ -217,9 +211,6 @@ namespace BepInEx.Configuration
             catch (ArgumentException) { return Empty; }
             return keys.Length == 0 || keys[0] == KeyCode.None ? Empty : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
         }
-
-        public string Serialize() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
-        public override string ToString() => Serialize();
     }
 }
 
@@ -231,9 +222,8 @@ namespace BepInEx.Logging
     {
         public object Data { get; }
         public LogLevel Level { get; }
-        public ManualLogSource Source { get; }
 
-        public LogEventArgs(object data, LogLevel level, ManualLogSource source) { Data = data; Level = level; Source = source; }
+        public LogEventArgs(object data, LogLevel level) { Data = data; Level = level; }
     }
 
     /// <summary>Writes each line to the console, as BepInEx's console does, and raises LogEvent.</summary>
@@ -247,7 +237,7 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data)
         {
             Console.WriteLine($"[{level,-7}:{SourceName,16}] {data}");
-            LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
+            LogEvent?.Invoke(this, new LogEventArgs(data, level));
         }
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);

@@ -98,7 +98,6 @@ public class Inventory
         m_name = name; m_bkg = bkg; m_width = w; m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;

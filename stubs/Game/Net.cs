@@ -81,7 +81,6 @@ public class ZDOMan
 
 public class ZNetPeer
 {
-    public long m_uid;
 }
 
 /// <summary>The local host's session; other peers connect into m_peers.</summary>

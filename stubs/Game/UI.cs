@@ -253,12 +253,11 @@ public class Terminal
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line; Context = context; Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            Context = context; Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         }
     }
 

@@ -65,13 +65,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components)
-                if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> found = new List<T>();
@@ -95,13 +88,6 @@ namespace UnityEngine
             List<T> found = new List<T>();
             CollectInChildren(this, includeInactive, found);
             return found.ToArray();
-        }
-
-        // Like the engine, only objects that are active in the hierarchy are searched.
-        public T GetComponentInChildren<T>()
-        {
-            T[] all = GetComponentsInChildren<T>();
-            return all.Length > 0 ? all[0] : default;
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -169,18 +155,14 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
     }
 
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-
-        public bool isActiveAndEnabled => enabled && (object)owner != null && owner.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -7,7 +7,6 @@ namespace UnityEngine
     public static class Time
     {
         public static int frameCount { get; internal set; }
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
     }
@@ -40,8 +39,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine("[Unity] " + Text(message));
-        public static void LogWarning(object message) => Console.Out.WriteLine("[Unity warning] " + Text(message));
         public static void LogError(object message) => Console.Out.WriteLine("[Unity error] " + Text(message));
 
         public static void LogException(Exception exception) =>
@@ -58,7 +55,6 @@ namespace UnityEngine
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.frameCount += 1;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Time.deltaTime = deltaTime;
             foreach (Component c in Scene.Components.ToArray())

@@ -15,21 +15,11 @@ namespace UnityEngine
 
     public class Object
     {
-        private static int nextInstanceId;
-
-        private int instanceId;
         private string objectName = "";
         internal bool destroyed;
         internal bool destroyPending;
 
-        public Object()
-        {
-            instanceId = ++nextInstanceId;
-        }
-
         public virtual string name { get => objectName; set => objectName = value; }
-
-        public int GetInstanceID() => instanceId;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -73,7 +63,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
-            // Creation order is also instance-id order, so both sort modes give the same result.
+            // Results come in creation order, whatever the sort mode.
             List<T> found = new List<T>();
             foreach (GameObject go in Scene.GameObjects)
                 if (!go.destroyed && go is T t && go.activeInHierarchy) found.Add(t);
@@ -91,7 +81,6 @@ namespace UnityEngine
             if (original is GameObject || original is Component)
                 return Cloner.CloneHierarchy(original, place, position, rotation);
             Object copy = (Object)original.MemberwiseClone();
-            copy.instanceId = ++nextInstanceId;
             copy.destroyed = false;
             copy.destroyPending = false;
             copy.objectName = original.objectName + "(Clone)";

@@ -62,10 +62,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         // Slash-separated names of direct children, inactive ones included.
         public Transform Find(string path)
         {
