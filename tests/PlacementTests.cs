@@ -39,18 +39,30 @@ namespace VanillaPilePlus.Tests
         }
 
         [Fact]
-        public void WithTheShortcutNoneNothingArmsAndAKeyboardShortcutArmsOnTheHoveredSlot()
+        public void TheShortcutSettingDecidesWhatArms()
         {
             var host = Armed(false);
             Plugin.PlacementShortcut.Value = KeyboardShortcut.Empty;
-            host.Execute("select Wood");
+            InventoryGui gui = InventoryGui.instance;
+            gui.Show(null);
+            ZInput.SetKey(KeyCode.LeftAlt, true);
+            ZInput.SetKey(KeyCode.Mouse0, true);
+            gui.m_playerGrid.OnLeftClick(gui.m_playerGrid.m_elements.First(e => e.Position == host.Player.GetInventory().GetAllItems().Last().m_gridPos));
+            ZInput.SetKey(KeyCode.LeftAlt, false);
+            ZInput.SetKey(KeyCode.Mouse0, false);
             Assert.Empty(MessageHud.instance.m_messages);
-            Assert.Equal("AxeStone", PileData.ItemName(host.Player.m_rightItem));
+            Assert.Equal(7, gui.m_dragItem.m_stack);
             UITooltip tooltip = new UITooltip();
-            InventoryGui.instance.m_playerGrid.CreateItemTooltip(host.Player.GetInventory().GetAllItems().Last(), tooltip);
+            gui.m_playerGrid.CreateItemTooltip(host.Player.GetInventory().GetAllItems().Last(), tooltip);
             Assert.Equal("7/50", tooltip.m_text);
+            gui.Hide();
 
+            Plugin.PlacementShortcut.Value = new KeyboardShortcut(KeyCode.Mouse0, KeyCode.LeftShift);
+            host.Execute("select Wood");
+            Assert.Equal(Text("vpp_preview", "Wood", 7, "Mouse0", "Mouse1"), Last);
+            host.Execute("cancel");
             Plugin.PlacementShortcut.Value = new KeyboardShortcut(KeyCode.P, KeyCode.LeftShift);
+            MessageHud.instance.m_messages.Clear();
             host.Execute("select Wood");
             Assert.Equal(Text("vpp_preview", "Wood", 7, "Mouse0", "Mouse1"), Last);
         }

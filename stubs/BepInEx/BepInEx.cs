@@ -62,12 +62,10 @@ namespace BepInEx
     {
         public ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
-        public PluginInfo Info { get; }
 
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) ? info : new PluginInfo { Metadata = metadata };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
         }
