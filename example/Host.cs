@@ -154,18 +154,9 @@ namespace Example
             ItemDrop.ItemData stack = gui.m_currentContainer?.GetInventory().GetItemAt(0, 0);
             if (stack == null) { Console.WriteLine("No open pile with stock."); return; }
             if (amount == null) gui.OnSelectedItem(gui.m_containerGrid, stack, Vector2i.zero, InventoryGrid.Modifier.Move);
-            else gui.m_playerGrid.DropItem(gui.m_currentContainer.GetInventory(), stack, amount.Value, EmptySlot());
+            else gui.m_playerGrid.DropItem(gui.m_currentContainer.GetInventory(), stack, amount.Value, Player.GetInventory().FindEmptySlot());
             Step(3);
             ShowWindow();
-        }
-
-        private Vector2i EmptySlot()
-        {
-            Inventory inventory = Player.GetInventory();
-            for (int y = 0; y < inventory.GetHeight(); y++)
-                for (int x = 0; x < inventory.GetWidth(); x++)
-                    if (inventory.GetItemAt(x, y) == null) return new Vector2i(x, y);
-            return new Vector2i(-1, -1);
         }
 
         private void Put(string item, int amount)

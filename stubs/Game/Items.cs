@@ -106,7 +106,7 @@ public class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public void Changed() => m_onChanged?.Invoke();
 
-    private Vector2i FindEmptySlot()
+    public Vector2i FindEmptySlot()
     {
         for (int y = 0; y < m_height; y++)
             for (int x = 0; x < m_width; x++)
