@@ -133,6 +133,4 @@ internal sealed class PileHydration : IDisposable
     public void Dispose()
     { if (_disposed) return; _disposed = true; if (_previous == null) Active.Remove(_inventory); else Active[_inventory] = _previous; }
 }
-internal static class PileInventoryRegistry
-{ internal static readonly Dictionary<Inventory, PileStorage> Entries = new Dictionary<Inventory, PileStorage>(); internal static bool IsPileContainer(Container container) { Inventory inventory = container?.GetInventory(); return inventory != null && Entries.ContainsKey(inventory); } }
 }
