@@ -17,7 +17,7 @@ namespace VanillaPilePlus
         {
             NativePileTopology.Part[] components = NativePileTopology.Partition(positions, submeshes);
             // Any other component count is rejected so the caller keeps the unchanged mesh.
-            if (components.Length != 12) throw new InvalidDataException("Expected 12 vanilla logs, found " + components.Length + ". Original mesh retained.");
+            if (components.Length != PileRules.MaxVisualCopies) throw new InvalidDataException("Expected 12 vanilla logs, found " + components.Length + ". Original mesh retained.");
             List<Log> ordered = components.Select(c => new Log { Triangles = c.Triangles,
                 CenterX = (c.MinX + c.MaxX) * .5f, CenterY = (c.MinY + c.MaxY) * .5f, CenterZ = (c.MinZ + c.MaxZ) * .5f,
                 Height = c.MaxY - c.MinY, MinX = c.MinX, MinY = c.MinY, MinZ = c.MinZ, MaxX = c.MaxX, MaxY = c.MaxY, MaxZ = c.MaxZ })

@@ -193,7 +193,7 @@ namespace VanillaPilePlus
 
         private readonly Mesh _original;
         private readonly NativeLogTopology.Log[] _logs;
-        private readonly Mesh[] _variants = new Mesh[12];
+        private readonly Mesh[] _variants = new Mesh[PileRules.MaxVisualCopies];
         private int _references;
         internal NativeLogTopology.Log[] Logs => _logs;
 
@@ -232,9 +232,9 @@ namespace VanillaPilePlus
 
         internal Mesh Visible(int logs)
         {
-            if (logs < 0 || logs > 12) throw new ArgumentOutOfRangeException(nameof(logs));
+            if (logs < 0 || logs > PileRules.MaxVisualCopies) throw new ArgumentOutOfRangeException(nameof(logs));
             // All 12 logs are simply the original mesh, so no copy is made or destroyed.
-            if (logs == 12) return _original;
+            if (logs == PileRules.MaxVisualCopies) return _original;
             if (_variants[logs] != null) return _variants[logs];
             Mesh mesh = UnityEngine.Object.Instantiate(_original);
             try

@@ -202,7 +202,7 @@ internal static class PartialPilePlacement
                 frame.Spawn = UnityEngine.Object.Instantiate(prefab, position, rotation);
                 ZNetView view = frame.Spawn.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid() || !view.IsOwner() || !PileData.IsPile(frame.Spawn)) throw new InvalidOperationException("Partial pile has no valid local network owner.");
-                ZDO zdo = view.GetZDO(); zdo.Set(PileData.ItemsKey, expected); zdo.Set(PileData.CapacityKey, request.Capacity); zdo.Set(PileData.VersionKey, 1);
+                ZDO zdo = view.GetZDO(); zdo.Set(PileData.ItemsKey, expected); zdo.Set(PileData.CapacityKey, request.Capacity); zdo.Set(PileData.VersionKey, PileRules.Schema);
             },
             () => { if (frame.Spawn == null || !PileData.IsManaged(frame.Spawn) || frame.Spawn.GetComponent<ZNetView>().GetZDO().GetInt(PileData.CapacityKey, 0) != request.Capacity) return false; byte[] actual = frame.Spawn.GetComponent<ZNetView>().GetZDO().GetByteArray(PileData.ItemsKey); return actual != null && actual.SequenceEqual(expected); },
             () => { if (frame.Spawn == null) return; ZNetView view = frame.Spawn.GetComponent<ZNetView>(); if (view == null || !view.IsValid() || !view.IsOwner()) throw new InvalidOperationException("Cannot discard uncommitted pile; refund blocked."); view.Destroy(); frame.Spawn = null; },

@@ -57,7 +57,7 @@ internal static class PileData
     internal static Inventory ReadInventory(ZDO zdo, Sprite background = null)
     {
         // Only schema version 1 is readable.
-        if (zdo.GetInt(VersionKey, 0) != 1) throw new InvalidOperationException("Unsupported pile schema; preserving original ZDO.");
+        if (zdo.GetInt(VersionKey, 0) != PileRules.Schema) throw new InvalidOperationException("Unsupported pile schema; preserving original ZDO.");
         byte[] payload = zdo.GetByteArray(ItemsKey);
         if (payload == null || payload.Length == 0) throw new InvalidOperationException("Managed pile has no inventory payload; it must not be refilled or deleted.");
         // The record count is taken before loading so that a record dropped by the loader is

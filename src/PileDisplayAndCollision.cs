@@ -37,7 +37,7 @@ namespace VanillaPilePlus
             // Before anything is built, a full pile or a wood stack showing all 12 logs keeps
             // vanilla colliders; only the counts are recorded so a later change can trigger the
             // first build.
-            if (_root == null && (stored >= capacity || (_definition.Prefab == "wood_stack" && WoodCollisionRules.Visible(stored, capacity) == 12)))
+            if (_root == null && (stored >= capacity || (_definition.Prefab == "wood_stack" && WoodCollisionRules.Visible(stored, capacity) == PileRules.MaxVisualCopies)))
             {
                 _stored = stored; _capacity = capacity; return;
             }
@@ -61,7 +61,7 @@ namespace VanillaPilePlus
             int visibleLogs = _logs == null ? 0 : WoodCollisionRules.Visible(stored, capacity);
             // Wood piles use custom physics only while fewer than all 12 logs are visible; at 12
             // the vanilla colliders are restored.
-            bool customPhysics = _logs != null && visibleLogs < 12;
+            bool customPhysics = _logs != null && visibleLogs < PileRules.MaxVisualCopies;
             if (_layout != null)
             {
                 // Any physics binding whose mask differs from its full mask means the pile is not
@@ -260,7 +260,7 @@ namespace VanillaPilePlus
             if (!_built) { Build(); }
             // The rendered log count is capped at 12, and the mesh swap runs only when that count
             // changes.
-            int logs = PileRules.VisualCount(stored, capacity, 12);
+            int logs = PileRules.VisualCount(stored, capacity, PileRules.MaxVisualCopies);
             if (_shown == logs) { return; }
             foreach (Binding binding in _bindings) { if (binding.Filter != null) { binding.Filter.sharedMesh = binding.Native.Visible(logs); } }
             _shown = logs;

@@ -116,7 +116,7 @@ internal sealed class PileStorage : MonoBehaviour, IPlaced
             ZDO zdo = View.GetZDO();
             // Capacity equals the build cost; for example, a pile costing 50 resources starts at
             // 50/50 and can never hold more.
-            zdo.Set(PileData.ItemsKey, payload); zdo.Set(PileData.CapacityKey, cost); zdo.Set(PileData.VersionKey, 1);
+            zdo.Set(PileData.ItemsKey, payload); zdo.Set(PileData.CapacityKey, cost); zdo.Set(PileData.VersionKey, PileRules.Schema);
             Plugin.Trace("New " + Definition.Prefab + " " + Id + ": " + Resource + "=" + cost + ", inventory seeded once.");
             EnsureReady();
         }
@@ -164,7 +164,7 @@ internal sealed class PileStorage : MonoBehaviour, IPlaced
             byte[] payload = zdo.GetByteArray(PileData.ItemsKey);
             // Skips the full parse when the payload array reference and capacity match the last
             // successful validation and the format version is 1.
-            if (payload != null && payload == _validatedPayload && Capacity == _validatedCapacity && zdo.GetInt(PileData.VersionKey) == 1)
+            if (payload != null && payload == _validatedPayload && Capacity == _validatedCapacity && zdo.GetInt(PileData.VersionKey) == PileRules.Schema)
                 return true;
             PileData.ReadInventory(zdo); _validatedPayload = payload; _validatedCapacity = Capacity; return true;
         }

@@ -87,7 +87,7 @@ namespace VanillaPilePlus {
             internal Capsule(int direction, float x, float y, float z, float radius, float height) { Direction = direction; X = x; Y = y; Z = z; Radius = radius; Height = height; }
         }
         internal static Capsule[] Build(NativeLogTopology.Log[] logs) {
-            if (logs == null || logs.Length != 12) throw new InvalidDataException("Expected the native 12-log collision layout.");
+            if (logs == null || logs.Length != PileRules.MaxVisualCopies) throw new InvalidDataException("Expected the native 12-log collision layout.");
             var result = new Capsule[logs.Length];
             for (var i = 0; i < logs.Length; i++) {
                 var log = logs[i]; var size = new[] { log.MaxX - log.MinX, log.MaxY - log.MinY, log.MaxZ - log.MinZ };
@@ -104,7 +104,7 @@ namespace VanillaPilePlus {
             }
             return result;
         }
-        internal static int Visible(int stored, int capacity) => PileRules.VisualCount(stored, capacity, 12);
+        internal static int Visible(int stored, int capacity) => PileRules.VisualCount(stored, capacity, PileRules.MaxVisualCopies);
     }
 
     internal static class PileCollisionRules {
@@ -138,8 +138,8 @@ namespace VanillaPilePlus {
         internal static string Text(string key, params object[] args)
             => PileText.Get(Localization.instance?.GetSelectedLanguage(), key, args);
         private static bool Held(KeyCode key) {
-            // KeyCode.Mouse0 is 323, so subtracting it gives mouse button index 0 to 6.
-            if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) return ZInput.GetMouseButton((int)key - 323);
+            // Subtracting KeyCode.Mouse0 gives mouse button index 0 to 6.
+            if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) return ZInput.GetMouseButton(key - KeyCode.Mouse0);
             // Left and right modifier keys are interchangeable.
             if (key == KeyCode.RightShift || key == KeyCode.LeftShift) return ZInput.GetKey(KeyCode.RightShift) || ZInput.GetKey(KeyCode.LeftShift);
             if (key == KeyCode.RightControl || key == KeyCode.LeftControl) return ZInput.GetKey(KeyCode.RightControl) || ZInput.GetKey(KeyCode.LeftControl);
@@ -168,7 +168,7 @@ namespace VanillaPilePlus {
             if (shortcut.MainKey == KeyCode.Mouse0) return;
             // This is edge-triggered: it fires only on the frame the main key goes down while the
             // modifiers are already held.
-            var pressed = shortcut.MainKey >= KeyCode.Mouse0 && shortcut.MainKey <= KeyCode.Mouse6 ? ZInput.GetMouseButtonDown((int)shortcut.MainKey - 323) : ZInput.GetKeyDown(shortcut.MainKey);
+            var pressed = shortcut.MainKey >= KeyCode.Mouse0 && shortcut.MainKey <= KeyCode.Mouse6 ? ZInput.GetMouseButtonDown(shortcut.MainKey - KeyCode.Mouse0) : ZInput.GetKeyDown(shortcut.MainKey);
             if (!pressed) return;
             var gui = InventoryGui.instance; var grid = gui.m_playerGrid;
             // GetHoveredElement is private to InventoryGrid, so it is invoked by reflection.
