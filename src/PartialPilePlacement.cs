@@ -67,7 +67,7 @@ internal static class PartialPilePlacement
     private static Player _attackGuardPlayer;
     private static readonly PlacementAttackGuard AttackGuard = new PlacementAttackGuard();
     internal static bool Available => RequirementsHook && SpawnHook && ConsumptionHook;
-    internal static bool IsSupported(ItemDrop.ItemData item) => (object)item != null && PartialPileRules.Supports(PileData.ItemName(item));
+    internal static bool IsSupported(ItemDrop.ItemData item) => item != null && PartialPileRules.Supports(PileData.ItemName(item));
     /// <summary>
     /// Applies only to the captured player and piece, and only while that player is the local
     /// player.
@@ -266,7 +266,7 @@ internal static class PartialPilePlacement
         {
             // The display is rebuilt only when the game replaces the ghost object.
             if (_request.Ghost != ghost)
-            { _request.Display?.Dispose(); _request.Ghost = ghost; _request.Display = _request.Definition.Prefab == "wood_stack" ? new WoodPileDisplay(ghost.transform) : (IPileDisplay)new NativePileDisplay(ghost.transform, _request.Definition); }
+            { _request.Display?.Dispose(); _request.Ghost = ghost; _request.Display = _request.Definition.Prefab == "wood_stack" ? new WoodPileDisplay(ghost.transform) : new NativePileDisplay(ghost.transform, _request.Definition); }
             _request.Display.Refresh(_request.Amount, _request.Capacity);
             // Marks the ghost invalid while the extra requirements fail.
             if (!ExtraRequirements(player, _request.Piece)) { Native.PlacementStatus(player) = Player.PlacementStatus.Invalid; Native.SetGhostValid.Invoke(player, new object[] { false }); }

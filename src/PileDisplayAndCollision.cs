@@ -191,7 +191,7 @@ namespace VanillaPilePlus
         {
             if (copies.TryGetValue(source, out UnityEngine.Transform copy)) { return copy; }
             UnityEngine.Transform parent = CopyTransform(source.parent, copies, layer);
-            UnityEngine.GameObject owner; owner = new UnityEngine.GameObject("VPP_" + source.name); owner.layer = layer;
+            UnityEngine.GameObject owner = new UnityEngine.GameObject("VPP_" + source.name); owner.layer = layer;
             owner.transform.SetParent(parent, false);
             owner.transform.localPosition = source.localPosition; owner.transform.localRotation = source.localRotation; owner.transform.localScale = source.localScale;
             copies.Add(source, owner.transform); return owner.transform;
@@ -310,7 +310,7 @@ namespace VanillaPilePlus
         }
         internal static string Path(UnityEngine.Transform root, UnityEngine.Transform node)
         {
-            System.Collections.Generic.Stack<string> parts = new System.Collections.Generic.Stack<string>();
+            Stack<string> parts = new Stack<string>();
             // The returned path is relative to root and empty for root itself; the prefab lookup
             // treats an empty path as the prefab root.
             while (node != root && node != null) { parts.Push(node.name); node = node.parent; }

@@ -133,7 +133,7 @@ namespace VanillaPilePlus {
     }
 
     internal static class PileInteraction {
-        private static readonly System.Reflection.MethodInfo Hovered = AccessTools.Method(typeof(InventoryGrid), "GetHoveredElement");
+        private static readonly MethodInfo Hovered = AccessTools.Method(typeof(InventoryGrid), "GetHoveredElement");
         private static readonly AccessTools.FieldRef<InventoryGui, ItemDrop.ItemData> DragItem = AccessTools.FieldRefAccess<InventoryGui, ItemDrop.ItemData>("m_dragItem");
         internal static string Text(string key, params object[] args)
             => PileText.Get(Localization.instance?.GetSelectedLanguage(), key, args);
