@@ -35,11 +35,11 @@ namespace VanillaPilePlus
             List<Tuple<MethodBase, MethodInfo>> installed = new List<Tuple<MethodBase, MethodInfo>>();
             void Postfix(MethodInfo target, string name)
             {
-                MethodInfo prefix = Handler(name);
+                MethodInfo handler = Handler(name);
                 // Runs last so it filters the final source list after other postfixes have had
                 // their say.
-                harmony.Patch(target, postfix: new HarmonyMethod(prefix) { priority = Priority.Last });
-                installed.Add(Tuple.Create<MethodBase, MethodInfo>(target, prefix));
+                harmony.Patch(target, postfix: new HarmonyMethod(handler) { priority = Priority.Last });
+                installed.Add(Tuple.Create<MethodBase, MethodInfo>(target, handler));
             }
             try
             {

@@ -226,14 +226,14 @@ internal static class PartialPilePlacementFramePatch
         var copy=instructions.ToList();var consume=typeof(Player).GetMethod("ConsumeResources");
         PartialPilePlacement.ConsumptionHook=copy.Count(i=>i.Calls(consume))==1;
         int targetIndex=copy.FindIndex(i=>i.Calls(consume));
-        var field=typeof(Piece).GetField("m_resources");int r=targetIndex-5;
-        PartialPilePlacement.ConsumptionHook&=r>=0&&copy[r+1].LoadsField(field)&&(copy[r].opcode==OpCodes.Ldloc||copy[r].opcode==OpCodes.Ldloc_S||copy[r].opcode==OpCodes.Ldloc_0||copy[r].opcode==OpCodes.Ldloc_1||copy[r].opcode==OpCodes.Ldloc_2||copy[r].opcode==OpCodes.Ldloc_3)&&copy.Skip(r+2).Take(3).All(i=>i.opcode.Name.StartsWith("ldc.i4",StringComparison.Ordinal));
+        var field=typeof(Piece).GetField("m_resources");int pieceIndex=targetIndex-5;
+        PartialPilePlacement.ConsumptionHook&=pieceIndex>=0&&copy[pieceIndex+1].LoadsField(field)&&(copy[pieceIndex].opcode==OpCodes.Ldloc||copy[pieceIndex].opcode==OpCodes.Ldloc_S||copy[pieceIndex].opcode==OpCodes.Ldloc_0||copy[pieceIndex].opcode==OpCodes.Ldloc_1||copy[pieceIndex].opcode==OpCodes.Ldloc_2||copy[pieceIndex].opcode==OpCodes.Ldloc_3)&&copy.Skip(pieceIndex+2).Take(3).All(i=>i.opcode.Name.StartsWith("ldc.i4",StringComparison.Ordinal));
         if(!PartialPilePlacement.ConsumptionHook){Plugin.Error("Partial piles disabled: placement consumption API changed.",null);return copy;}
         // Labels and exception blocks move to the inserted load so jumps that targeted the call
         // still land on the right instruction.
-        var method=new CodeInstruction(copy[r].opcode,copy[r].operand).MoveLabelsFrom(copy[targetIndex]).MoveBlocksFrom(copy[targetIndex]);
+        var loadPiece=new CodeInstruction(copy[pieceIndex].opcode,copy[pieceIndex].operand).MoveLabelsFrom(copy[targetIndex]).MoveBlocksFrom(copy[targetIndex]);
         copy[targetIndex].opcode=OpCodes.Call;copy[targetIndex].operand=typeof(PartialPilePlacement).GetMethod("Consume",BindingFlags.Static|BindingFlags.NonPublic);
-        copy.Insert(targetIndex,method);
+        copy.Insert(targetIndex,loadPiece);
         return copy;
     }
 }

@@ -49,9 +49,9 @@ namespace VanillaPilePlus
             ulong[] masks = new ulong[_bindings.Count];
             // Heap piles scale the whole mesh, so no part mask is built for them.
             if (!_definition.Heap)
-                foreach (NativePileTopology.Placement[] choice in _groups.Values)
-                    for (int i = 0, count = PileRules.NativeVisualCount(stored, capacity, choice.Length); i < count; i++)
-                        masks[choice[i].Binding] |= 1UL << choice[i].Part;
+                foreach (NativePileTopology.Placement[] placements in _groups.Values)
+                    for (int i = 0, count = PileRules.NativeVisualCount(stored, capacity, placements.Length); i < count; i++)
+                        masks[placements[i].Binding] |= 1UL << placements[i].Part;
 
             for (int i = 0; i < _bindings.Count; i++)
             {
@@ -95,18 +95,18 @@ namespace VanillaPilePlus
             {
                 MeshRenderer renderer = filter.GetComponent<MeshRenderer>();
                 if (renderer == null || !renderer.enabled || filter.sharedMesh == null) continue;
-                Transform magnitude = filter.transform;
+                Transform stateChild = filter.transform;
                 List<string> path = new();
                 for (Transform transform = filter.transform; transform != _root && transform != null;
                     transform = transform.parent)
                     path.Add(transform.name);
                 if (NativePileTopology.ExcludePath(string.Join("/", path.AsEnumerable().Reverse()))) continue;
-                while (magnitude != _root && magnitude.parent != _root) magnitude = magnitude.parent;
-                bool state = magnitude != _root && (magnitude.name == "New" || magnitude.name == "Worn" || magnitude.name == "Broken");
+                while (stateChild != _root && stateChild.parent != _root) stateChild = stateChild.parent;
+                bool state = stateChild != _root && (stateChild.name == "New" || stateChild.name == "Worn" || stateChild.name == "Broken");
                 bool active = true;
                 for (Transform transform = filter.transform; transform != _root && transform != null;
                     transform = transform.parent)
-                    if ((!state || transform != magnitude) && !transform.gameObject.activeSelf)
+                    if ((!state || transform != stateChild) && !transform.gameObject.activeSelf)
                         { active = false; break; }
                 if (!active) continue;
 
@@ -119,17 +119,17 @@ namespace VanillaPilePlus
                 // built in Refresh.
                 int rendererIndex = _bindings.Count;
                 _bindings.Add(binding);
-                string key = (state ? magnitude.name : "Root")
+                string key = (state ? stateChild.name : "Root")
                     + (lodState.TryGetValue(renderer, out string lod) ? lod : ":main");
-                if (!states.TryGetValue(key, out List<NativePileTopology.Placement> choice))
-                    states.Add(key, choice = new List<NativePileTopology.Placement>());
+                if (!states.TryGetValue(key, out List<NativePileTopology.Placement> placements))
+                    states.Add(key, placements = new List<NativePileTopology.Placement>());
                 // Converts mesh-local bounds into root space, so placements from different child
                 // transforms can be compared.
                 Matrix4x4 local = _root.worldToLocalMatrix * renderer.transform.localToWorldMatrix;
                 for (int part = 0; part < binding.Profile.Parts.Length; part++)
                 {
                     Bounds bounds = ToRoot(binding.Profile.Parts[part], local);
-                    choice.Add(new NativePileTopology.Placement
+                    placements.Add(new NativePileTopology.Placement
                     {
                         Binding = rendererIndex,
                         Part = part,

@@ -68,21 +68,21 @@ internal static class PileCommands
             // partway under normal conditions.
             foreach(var needed in amounts)if(PileTransfers.Count(inventory,needed.Key)<needed.Value)throw new InvalidOperationException("Need "+needed.Value+" "+needed.Key+". No changes made.");
             int converted=0;
-            foreach(var item in plan)
+            foreach(var pile in plan)
             {
                 // The recipe cost is taken before the pile is touched; the catch below refunds it
                 // only if the drop callback never ran, so contents are not both dropped and
                 // refunded.
-                SpendReserve(inventory,item.Definition.ItemPrefab,item.Cost);
+                SpendReserve(inventory,pile.Definition.ItemPrefab,pile.Cost);
                 bool dropped=false;
                 // The callback writes the contents back to the item key as they are dropped, so a
                 // failure after that point still leaves a record of what the pile held.
-                try{item.Zdo.SetOwner(ZDOMan.GetSessionID());PileTransfers.DropContents(item.Contents,item.Zdo.GetPosition(),()=>{dropped=true;item.Zdo.Set(PileData.ItemsKey,PileData.Serialize(item.Contents));});
-                    var live=ZNetScene.instance.FindInstance(item.Zdo.m_uid);if(live!=null)live.GetComponent<PileStorage>()?.DetachContainer();
+                try{pile.Zdo.SetOwner(ZDOMan.GetSessionID());PileTransfers.DropContents(pile.Contents,pile.Zdo.GetPosition(),()=>{dropped=true;pile.Zdo.Set(PileData.ItemsKey,PileData.Serialize(pile.Contents));});
+                    var live=ZNetScene.instance.FindInstance(pile.Zdo.m_uid);if(live!=null)live.GetComponent<PileStorage>()?.DetachContainer();
                     // These keys are removed only after the drop succeeded; the pile's managed
                     // marker and capacity go with them.
-                    item.Zdo.RemoveByteArray(PileData.ItemsKey);item.Zdo.RemoveInt(PileData.CapacityKey);item.Zdo.RemoveBool("addedDefaultItems".GetStableHashCode());item.Zdo.RemoveInt("inUse".GetStableHashCode());item.Zdo.RemoveInt(PileData.VersionKey);converted++;Plugin.Trace("Rollback "+item.Definition.Prefab+" "+item.Zdo.m_uid+": contents dropped; reserved "+item.Cost+" "+item.Definition.ItemPrefab);}
-                catch{if(!dropped)RefundReserve(inventory,item.Definition.ItemPrefab,item.Cost);throw;}
+                    pile.Zdo.RemoveByteArray(PileData.ItemsKey);pile.Zdo.RemoveInt(PileData.CapacityKey);pile.Zdo.RemoveBool("addedDefaultItems".GetStableHashCode());pile.Zdo.RemoveInt("inUse".GetStableHashCode());pile.Zdo.RemoveInt(PileData.VersionKey);converted++;Plugin.Trace("Rollback "+pile.Definition.Prefab+" "+pile.Zdo.m_uid+": contents dropped; reserved "+pile.Cost+" "+pile.Definition.ItemPrefab);}
+                catch{if(!dropped)RefundReserve(inventory,pile.Definition.ItemPrefab,pile.Cost);throw;}
             }
             args.Context.AddString("Converted "+converted+" piles. Contents are at each pile. Save and exit before removing the mod.");
         }

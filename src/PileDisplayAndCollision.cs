@@ -159,9 +159,9 @@ namespace VanillaPilePlus
             {
                 _layout = new NativePileLayout(_pile, _definition);
                 _states = new bool[_layout.Bindings.Count];
-                for (int renderer = 0; renderer < _layout.Bindings.Count; renderer++)
+                for (int bindingIndex = 0; bindingIndex < _layout.Bindings.Count; bindingIndex++)
                 {
-                    NativePileLayout.Binding binding = _layout.Bindings[renderer];
+                    NativePileLayout.Binding binding = _layout.Bindings[bindingIndex];
                     if (!binding.Physics) { continue; }
                     UnityEngine.Transform owner = CopyTransform(binding.Filter.transform, copies, layoutSource.gameObject.layer);
                     for (int i = 0; i < binding.Profile.Parts.Length; i++)
@@ -175,7 +175,7 @@ namespace VanillaPilePlus
                         c.center = new UnityEngine.Vector3((part.MinX + part.MaxX) * .5f, (part.MinY + part.MaxY) * .5f, (part.MinZ + part.MaxZ) * .5f);
                         c.size = new UnityEngine.Vector3(part.MaxX - part.MinX, part.MaxY - part.MinY, part.MaxZ - part.MinZ);
                         c.sharedMaterial = layoutSource.sharedMaterial;
-                        _shapes.Add(new Shape { Collider = c, State = binding.State, Binding = renderer, Part = i });
+                        _shapes.Add(new Shape { Collider = c, State = binding.State, Binding = bindingIndex, Part = i });
                     }
                 }
             }
